@@ -26,7 +26,7 @@ internal static class InstallPaths
     {
         get
         {
-            var source = Environment.ProcessPath;
+            var source = Application.ExecutablePath;
             if (string.IsNullOrEmpty(source))
             {
                 return false;

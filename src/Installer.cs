@@ -15,7 +15,7 @@ internal static class Installer
     public static void Bootstrap()
     {
         Directory.CreateDirectory(InstallPaths.Dir);
-        var source = Environment.ProcessPath;
+        var source = Application.ExecutablePath;
         if (string.IsNullOrEmpty(source))
         {
             return;
@@ -47,7 +47,7 @@ internal static class Installer
             using var previous = Process.GetProcessById(previousProcessId);
             // The old executable stays locked until that process exits, so copying before it ends
             // would fail.
-            if (!previous.WaitForExit(TimeSpan.FromSeconds(30)))
+            if (!SpinWait.SpinUntil(() => previous.HasExited, TimeSpan.FromSeconds(30)))
             {
                 MessageBox.Show("The launcher could not finish updating. Close Quaririx and try again.", "Quaririx");
                 return;
@@ -56,7 +56,7 @@ internal static class Installer
         catch (ArgumentException)
         {
         }
-        var source = Environment.ProcessPath;
+        var source = Application.ExecutablePath;
         if (string.IsNullOrEmpty(source))
         {
             return;

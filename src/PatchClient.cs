@@ -421,8 +421,8 @@ internal static class PatchClient
         if (!append)
             have = 0;
 
-        await using var input = await response.Content.ReadAsStreamAsync(token);
-        await using var output = new FileStream(dest, append ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.None);
+        using var input = await response.Content.ReadAsStreamAsync(token);
+        using var output = new FileStream(dest, append ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.None);
 
         var buffer = new byte[64 * 1024];
         var count = have;

@@ -6,6 +6,6 @@ namespace Quaririx.Launcher;
 /// </summary>
 internal static class PatchUrl
 {
-    // Public IPv4, reachable on the host's own port forward.
-    public const string Value = "http://203.0.113.10:7780";
+    // Public IPv4, reachable on the host's own port forward; QUARIRIX_PATCH_URL, when set, replaces it.
+    public static string Value => Environment.GetEnvironmentVariable("QUARIRIX_PATCH_URL") ?? "http://203.0.113.10:7780";
 }
