@@ -20,6 +20,19 @@ internal static class Sandbox
 
     public static string Root { get; }
 
+    public static string Stubs
+    {
+        get
+        {
+            var dir = AppDomain.CurrentDomain.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(dir, "stubs")))
+            {
+                dir = Path.GetDirectoryName(dir.TrimEnd(Path.DirectorySeparatorChar))!;
+            }
+            return Path.Combine(dir, "stubs");
+        }
+    }
+
     public static string InstallDir => InstallPaths.Dir;
 
     /// <summary>

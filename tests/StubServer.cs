@@ -56,13 +56,8 @@ internal sealed class StubServer : IDisposable
 
     private static string Build()
     {
-        var root = AppDomain.CurrentDomain.BaseDirectory;
-        while (!Directory.Exists(Path.Combine(root, "stubs")))
-        {
-            root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar))!;
-        }
         var output = Path.Combine(Sandbox.Root, "patch-server");
-        using var build = Process.Start(new ProcessStartInfo("dotnet", $"build \"{Path.Combine(root, "stubs", "PatchServer")}\" -o \"{output}\"") { UseShellExecute = false })!;
+        using var build = Process.Start(new ProcessStartInfo("dotnet", $"build \"{Path.Combine(Sandbox.Stubs, "PatchServer")}\" -o \"{output}\"") { UseShellExecute = false })!;
         build.WaitForExit();
         Assert.Equal(0, build.ExitCode);
         return Path.Combine(output, "PatchServer.dll");
