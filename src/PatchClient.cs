@@ -222,6 +222,10 @@ internal static class PatchClient
                 ? (true, "")
                 : (false, "the server answered " + (int)response.StatusCode);
         }
+        catch (OperationCanceledException) when (token.IsCancellationRequested)
+        {
+            throw;
+        }
         catch (TaskCanceledException)
         {
             return (false, "timed out");
