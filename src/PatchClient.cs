@@ -16,12 +16,12 @@ internal static class PatchClient
         var (root, reason) = await ResolveRoot(token);
         if (root.Length == 0)
         {
-            var at = File.Exists(InstallPaths.Client);
+            var installed = File.Exists(InstallPaths.Client);
             var why = reason.Length == 0 ? "no reply" : reason;
             return new SyncResult
             {
-                Ready = at,
-                Message = at
+                Ready = installed,
+                Message = installed
                     ? $"Could not reach the update server ({why}). You can play the installed version."
                     : $"Could not reach the update server ({why}). Forward TCP 7780 to the server PC and allow it in Windows Firewall."
             };
