@@ -73,7 +73,7 @@ internal sealed class LauncherForm : Form
         _play.Font = new Font("Georgia", 12f, FontStyle.Bold);
         _play.BackColor = Frame;
         _play.ForeColor = Color.FromArgb(0xF4, 0xE4, 0xC4);
-        _play.FlatAppearance.BorderColor = Color.FromArgb(0x3D, 0x21, 0x0D);
+        _play.FlatAppearance.BorderColor = Ink;
         _play.Click += (_, _) => Play();
         Controls.Add(_title);
         Controls.Add(_version);
